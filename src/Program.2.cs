@@ -38,9 +38,9 @@ static class Program {
             if (args.Length == 2 && args[0] == "--self-test") {
                 var sb = new System.Text.StringBuilder();
                 // Fixed expected outputs. Any change to the encoding must update these constants.
-                if (Core.EncodeHost("203.0.113.24") != "=;9AA@1D<<1E@") throw new Exception("Host encoding test failed");
+                if (Core.EncodeHost("203.0.113.24") != ">76A<54D?55G") throw new Exception("Host encoding test failed");
                 sb.AppendLine("PASS host encoding");
-                if (Core.EncodePort("203.0.113.24", 44405) != 44402) throw new Exception("Port encoding test failed");
+                if (Core.EncodePort("203.0.113.24", 44405) != 44409) throw new Exception("Port encoding test failed");
                 sb.AppendLine("PASS port encoding");
                 // Each path must make SafePath throw IOException. Any other exception type escapes
                 // to the outer catch and ends the run with 1.

@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 namespace Dorteto {
  static class Updater {
-  const string Origin="https://game-updates.example/updates/";
+  static readonly string Origin=Environment.GetEnvironmentVariable("DORTETO_UPDATES")??"https://game-updates.example/updates/";
   static readonly HttpClient Http=CreateHttp();
   static HttpClient CreateHttp(){
    System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;

@@ -1,7 +1,7 @@
 using System; using System.IO; using System.Net; using System.Net.Http; using System.Net.Sockets; using System.Security.Cryptography; using System.Threading.Tasks;
 namespace Dorteto {
  internal static class Core {
-  public const string Host="203.0.113.24"; public const int Port=44405;
+  public static readonly string Host=Environment.GetEnvironmentVariable("DORTETO_HOST")??"203.0.113.24"; public const int Port=44405;
   public static string BaseDir=AppDomain.CurrentDomain.BaseDirectory, Pref=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DortetoLauncher"), GameDir;
   /// <summary>
   /// Each character is shifted by a key that cycles every four characters, so index 5 uses the
@@ -34,7 +34,7 @@ namespace Dorteto {
   /// The trailing separator stops a sibling such as "Game2" from passing for root "Game". Colons
   /// are rejected to exclude drive-relative paths and stream names.
   /// </summary>
-  public static string SafePath(string root,string relative){if(String.IsNullOrWhiteSpace(relative)||Path.IsPathRooted(relative)||relative.Contains(":"))throw new IOException("Invalid file path.");string p=Path.GetFullPath(Path.Combine(root,relative));if(!p.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("File is outside the game folder.");return p;}
+  public static string SafePath(string root,string relative){if(String.IsNullOrWhiteSpace(relative)||Path.IsPathRooted(relative)||relative.Contains(":"))throw new IOException("Invalid file path.");string p=Path.GetFullPath(Path.Combine(root,relative.Replace('\\',Path.DirectorySeparatorChar)));if(!p.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("File is outside the game folder.");return p;}
   /// <summary>
   /// Gives up after 4 seconds without awaiting the pending connect. Any exception reads as offline.
   /// </summary>
