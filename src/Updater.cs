@@ -75,6 +75,6 @@ namespace Dorteto {
     done+=fileRead;
    }
    report("Installing verified updates...",100);await Task.Run(()=>Apply(root,stage,changed));Directory.Delete(stage,true);report("Update complete. Ready to play.",100);
-  }catch{report("Update failed. Click UPDATE / REPAIR to retry.",0);throw;}}}
+  }catch{try{Directory.Delete(stage,true);}catch{}report("Update failed. Click UPDATE / REPAIR to retry.",0);throw;}}}
  }
 }

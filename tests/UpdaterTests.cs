@@ -57,6 +57,14 @@ namespace Dorteto.Tests
         }
 
         [Fact]
+        public async Task RunRemovesItsStagingFolderWhenAnUpdateFails()
+        {
+            var game = Release("News.txt/notes.txt", "a folder where the release has a file");
+            await Assert.ThrowsAnyAsync<IOException>(() => Run(Release("News.txt", "news v2"), game));
+            Assert.Empty(Directory.GetDirectories(game, ".dorteto-stage-*"));
+        }
+
+        [Fact]
         public async Task RunRefusesAManifestSignedWithAnotherKey()
         {
             var key = Path.Combine(JobTests.Temp(), "other-key.xml");
