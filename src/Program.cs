@@ -153,7 +153,7 @@ namespace Dorteto
                     // they were saved.
                     if (helper.ExitCode != 0 || !Core.ConnectionSet()) throw new IOException("Connection settings were not saved. Accept the Windows permission prompt the next time you click PLAY.");
                 }
-                var start = new ProcessStartInfo(Path.Combine(Core.GameDir, "DORTETO-Client.exe"), "connect /u203.0.113.10 /p" + 44405) { UseShellExecute = true, WorkingDirectory = Core.GameDir };
+                var start = new ProcessStartInfo(Path.Combine(Core.GameDir, "DORTETO-Client.exe"), "connect /u203.0.113.10 /p" + Core.Port) { UseShellExecute = true, WorkingDirectory = Core.GameDir };
                 Process game = Process.Start(start);
                 details.Text = "Game started. Have fun!";
                 var hunt = Path.Combine(Core.GameDir, "DORTETO Hunt Analyzer.exe");
