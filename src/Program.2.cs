@@ -3,9 +3,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
 namespace Dorteto {
@@ -28,7 +25,7 @@ static class Program {
                     Application.DoEvents();
                     using (var bitmap = new System.Drawing.Bitmap(preview.Width, preview.Height)) {
                         preview.DrawToBitmap(bitmap, preview.ClientRectangle);
-                        bitmap.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
+                        bitmap.Save(args[1], ImageFormat.Png);
                     }
                     preview.Close();
                 }
@@ -36,7 +33,7 @@ static class Program {
                 return 0;
             }
             if (args.Length == 2 && args[0] == "--self-test") {
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 // Fixed expected outputs. Any change to the encoding must update these constants.
                 if (Core.EncodeHost("203.0.113.24") != ">76A<54D?55G") throw new Exception("Host encoding test failed");
                 sb.AppendLine("PASS host encoding");

@@ -148,7 +148,7 @@ namespace Dorteto
                     var helper = Process.Start(cfg);
                     // The wait runs on a pool thread so the window keeps responding while the
                     // elevated helper runs.
-                    await System.Threading.Tasks.Task.Run(() => helper.WaitForExit());
+                    await Task.Run(() => helper.WaitForExit());
                     // The settings are checked again because a zero exit code alone does not prove
                     // they were saved.
                     if (helper.ExitCode != 0 || !Core.ConnectionSet()) throw new IOException("Connection settings were not saved. Accept the Windows permission prompt the next time you click PLAY.");

@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Net; using System.Net.Http; using System.Net.Sockets; using System.Security.Cryptography; using System.Threading.Tasks;
+using System; using System.IO; using System.Net.Sockets; using System.Security.Cryptography; using System.Threading.Tasks;
 namespace Dorteto {
  internal static class Core {
   public static readonly string Host=Environment.GetEnvironmentVariable("DORTETO_HOST")??"203.0.113.24"; public const int Port=44405;
