@@ -28,9 +28,9 @@ class Settings : System.Windows.Forms.Form {
         };
         resolution.Items.AddRange(new object[] { "800 × 600", "1024 × 768", "1280 × 1024", "1600 × 1200" });
         Controls.Add(resolution);
-        window = C("Windowed mode", 104);
-        music = C("Music", 140);
-        sound = C("Sound effects", 176);
+        window = AddCheckBox("Windowed mode", 104);
+        music = AddCheckBox("Music", 140);
+        sound = AddCheckBox("Sound effects", 176);
         volume = new System.Windows.Forms.TrackBar { Bounds = new System.Drawing.Rectangle(22, 214, 350, 40), Minimum = 0, Maximum = 10 };
         Controls.Add(volume);
         Controls.Add(new System.Windows.Forms.Label { Text = "32-bit color • English • Restart game to apply", Bounds = new System.Drawing.Rectangle(25, 260, 350, 25), ForeColor = System.Drawing.Color.Silver });
@@ -38,19 +38,19 @@ class Settings : System.Windows.Forms.Form {
         save.Click += (s, e) => Save();
         Controls.Add(save);
         using (var k = Core.Key(false, @"SOFTWARE\WebZen\Mu\Config", false)) {
-            int res = V(k, "Resolution", 2);
+            int res = ReadValue(k, "Resolution", 2);
             // Stored Resolution is 1-based over the four items. Values outside 1..4 fall back to
             // 2. Example: stored 3 selects index 2, "1280 × 1024".
             resolution.SelectedIndex = (res < 1 || res > 4 ? 2 : res) - 1;
-            window.Checked = V(k, "WindowMode", 1) == 1;
-            music.Checked = V(k, "MusicOnOff", 0) == 1;
-            sound.Checked = V(k, "SoundOnOff", 1) == 1;
+            window.Checked = ReadValue(k, "WindowMode", 1) == 1;
+            music.Checked = ReadValue(k, "MusicOnOff", 0) == 1;
+            sound.Checked = ReadValue(k, "SoundOnOff", 1) == 1;
             // Clamped because TrackBar.Value throws outside Minimum..Maximum (0..10). A stored 15
             // shows as 10.
-            volume.Value = Math.Max(0, Math.Min(10, V(k, "VolumeLevel", 5)));
+            volume.Value = Math.Max(0, Math.Min(10, ReadValue(k, "VolumeLevel", 5)));
         }
     }
-    System.Windows.Forms.CheckBox C(string text, int y) {
+    System.Windows.Forms.CheckBox AddCheckBox(string text, int y) {
         var c = new System.Windows.Forms.CheckBox { Text = text, Bounds = new System.Drawing.Rectangle(25, y, 350, 28) };
         Controls.Add(c);
         return c;
@@ -59,7 +59,7 @@ class Settings : System.Windows.Forms.Form {
     /// Gives def when the key is absent (k null) or the value is missing. A value Convert.ToInt32
     /// cannot convert throws.
     /// </summary>
-    int V(Microsoft.Win32.RegistryKey k, string name, int def) { return k == null ? def : Convert.ToInt32(k.GetValue(name, def)); }
+    int ReadValue(Microsoft.Win32.RegistryKey k, string name, int def) { return k == null ? def : Convert.ToInt32(k.GetValue(name, def)); }
     void Save() {
         try {
             using (var k = Core.Key(false, @"SOFTWARE\WebZen\Mu\Config", true)) {
