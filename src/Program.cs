@@ -137,8 +137,7 @@ namespace Dorteto
             try
             {
                 details.Text = "Checking connection…";
-                bool reachable = await Core.Online();
-                if (!reachable) throw new IOException("The server is not responding. Please try again shortly.");
+                if (!await Core.Online()) throw new IOException("The server is not responding. Please try again shortly.");
                 if (!Core.ConnectionSet())
                 {
                     // This restarts the launcher with "--configure" under the runas verb, which

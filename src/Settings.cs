@@ -20,8 +20,7 @@ class Settings : System.Windows.Forms.Form {
         ForeColor = System.Drawing.Color.WhiteSmoke;
         Font = new System.Drawing.Font("Segoe UI", 10f);
 
-        var label = new System.Windows.Forms.Label { Text = "RESOLUTION", Bounds = new System.Drawing.Rectangle(25, 24, 350, 24) };
-        Controls.Add(label);
+        Controls.Add(new System.Windows.Forms.Label { Text = "RESOLUTION", Bounds = new System.Drawing.Rectangle(25, 24, 350, 24) });
         resolution = new System.Windows.Forms.ComboBox {
             Bounds = new System.Drawing.Rectangle(25, 55, 350, 30),
             DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList
