@@ -46,7 +46,7 @@ class Settings : System.Windows.Forms.Form {
             sound.Checked = ReadValue(k, "SoundOnOff", 1) == 1;
             // Clamped because TrackBar.Value throws outside Minimum..Maximum (0..10). A stored 15
             // shows as 10.
-            volume.Value = Math.Max(0, Math.Min(10, ReadValue(k, "VolumeLevel", 5)));
+            volume.Value = Math.Max(volume.Minimum, Math.Min(volume.Maximum, ReadValue(k, "VolumeLevel", 5)));
         }
     }
     System.Windows.Forms.CheckBox AddCheckBox(string text, int y) {
